@@ -5,7 +5,8 @@
  * final result code or the deadline. The port's ReadTimeout is shared state that every command
  * rewrites, and it also sets the overall deadline in ReadResponse and WaitForPrompt. Lines with an
  * unsolicited prefix are raised through UnsolicitedReceived on the reading thread instead of being
- * returned, and Open must be called before either command method.
+ * returned, unless they answer the command being run (+CREG: for AT+CREG?), and Open must be
+ * called before either command method.
  */
 using System;
 using System.IO.Ports;
@@ -126,7 +127,7 @@ public class AtChannel : IDisposable
             _logger.Debug("TX: {command}", command.StartsWith("AT+CPIN=") ? "AT+CPIN=***" : command);
             _port.Write(command + "\r");
 
-            var response = ReadResponse();
+            var response = ReadResponse(command);
             _logger.Debug("RX: {response}", response.RawResponse?.Replace("\r\n", "\\r\\n"));
 
             // Small delay between commands to let modem process
@@ -186,7 +187,7 @@ public class AtChannel : IDisposable
             // rejects such text before this point.
             _port.Write(payload + '\x1A');
 
-            var response = ReadResponse();
+            var response = ReadResponse(command);
             _logger.Debug("RX: {response}", response.RawResponse?.Replace("\r\n", "\\r\\n"));
 
             Thread.Sleep(_settings.CommandDelayMs);
@@ -233,9 +234,10 @@ public class AtChannel : IDisposable
 
     /// <summary>
     /// Reads lines from the serial port until a final response is received (OK, ERROR, +CME ERROR, or +CMS ERROR).
-    /// Unsolicited result codes encountered during the read are dispatched separately.
+    /// Unsolicited result codes encountered during the read are dispatched separately, except a
+    /// line whose prefix names the command, which is that command's reply.
     /// </summary>
-    private AtResponse ReadResponse()
+    private AtResponse ReadResponse(string command)
     {
         var response = new AtResponse();
         var rawBuffer = new StringBuilder();
@@ -285,10 +287,10 @@ public class AtChannel : IDisposable
             }
 
             // Check for unsolicited result codes - these can arrive asynchronously
-            if (IsUnsolicited(line))
+            if (IsUnsolicited(line) && !command.StartsWith("AT" + line[..line.IndexOf(':')]))
             {
-                // Lines with a URC prefix go to subscribers and never into Lines, even when they
-                // arrive in the middle of a reply.
+                // Lines with a URC prefix go to subscribers and not into Lines, even when they
+                // arrive in the middle of a reply, unless the prefix names the command being run.
                 OnUnsolicitedReceived(line);
                 continue;
             }

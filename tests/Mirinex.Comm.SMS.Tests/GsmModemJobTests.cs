@@ -167,14 +167,17 @@ public class GsmModemJobTests
         using var modem = Connected(standIn);
         var fromModem = new List<int>();
         var fromInbox = new List<int>();
+        var codes = new List<string>();
         modem.SmsReceived += fromModem.Add;
         modem.Inbox.SmsReceived += fromInbox.Add;
+        modem.Channel.UnsolicitedReceived += codes.Add;
 
         var index = standIn.Receive("+420555", "ping");
         modem.ExecuteRaw("AT");
 
         Assert.Equal([index], fromModem);
         Assert.Equal([index], fromInbox);
+        Assert.Equal([$"+CMTI: \"SM\",{index}"], codes);
     }
 
     [Fact]
