@@ -351,10 +351,13 @@ public class AtChannel : IDisposable
 
     /// <summary>
     /// Subscribers run synchronously on the thread executing the current command, inside the
-    /// command lock, and URCs are only picked up while some command is reading the port.
+    /// command lock, and URCs are only picked up while some command is reading the port. A +CMT
+    /// notice reaches them with the message text line that follows it, after a CRLF.
     /// </summary>
     private void OnUnsolicitedReceived(string line)
     {
+        if (line.StartsWith("+CMT:"))
+            line += "\r\n" + _port.ReadLine();
         _logger.Debug("URC: {line}", line);
         UnsolicitedReceived?.Invoke(line);
     }

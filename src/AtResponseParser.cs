@@ -3,7 +3,7 @@
  * returns a fallback (null, -1, 99, or an Unknown or All enum value) instead of throwing, so
  * callers can hand it a FindLine result directly. Headers with quoted fields go through
  * SplitCsvRespectingQuotes and Unquote, so commas inside quotes stay within a field.
- * ParseMessageList pairs each +CMGL header with the line that follows it.
+ * ParseMessageList pairs each +CMGL header with the lines that follow it.
  */
 using System;
 using System.Collections.Generic;
@@ -98,7 +98,7 @@ public static class AtResponseParser
 
     /// <summary>
     /// Parses a CMGL multi-line message list response.
-    /// Each message consists of a header line (+CMGL: ...) followed by a text line.
+    /// Each message consists of a header line (+CMGL: ...) followed by its text lines.
     /// </summary>
     public static List<SmsMessage> ParseMessageList(List<string> lines)
     {
@@ -110,12 +110,11 @@ public static class AtResponseParser
                 var message = ParseCmglHeader(lines[i]);
                 if (message != null)
                 {
-                    // Only the next line is taken as text, and only if it is not another header; a
-                    // header followed directly by a header keeps Text null. Further body lines are
-                    // skipped by the loop because they do not start with +CMGL:.
-                    if (i + 1 < lines.Count && !lines[i + 1].StartsWith("+CMGL:"))
+                    // The lines up to the next header are the text, joined by the CRLF that split
+                    // them; a header followed directly by a header keeps Text null.
+                    while (i + 1 < lines.Count && !lines[i + 1].StartsWith("+CMGL:"))
                     {
-                        message.Text = lines[i + 1];
+                        message.Text = message.Text == null ? lines[i + 1] : message.Text + "\r\n" + lines[i + 1];
                         i++; // skip text line
                     }
 

@@ -55,7 +55,7 @@ public class GsmModem : IDisposable
     public event Action<int>? SmsReceived
     {
         // Subscriptions go straight to Inbox, so the handler receives the index parsed from a
-        // +CMTI line and runs on the thread that read that line.
+        // +CMTI line and runs on a pool thread, outside the channel's command lock.
         add => Inbox.SmsReceived += value;
         remove => Inbox.SmsReceived -= value;
     }

@@ -6,6 +6,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Threading.Tasks;
 
 namespace Mirinex.Comm.SMS;
 
@@ -72,7 +73,7 @@ public class SmsReceiver
         }
 
         // Parsing relies on the header-and-text pairing in ParseMessageList, so each message gets
-        // at most one text line.
+        // the text lines up to the next header.
         return AtResponseParser.ParseMessageList(response.Lines);
     }
 
@@ -96,12 +97,12 @@ public class SmsReceiver
             return null;
 
         // The CMGR header carries no index, so it is set from the argument; a header that fails to
-        // parse returns null, and only the first text line becomes Text.
+        // parse returns null, and the text lines, joined by the CRLF that split them, become Text.
         var message = AtResponseParser.ParseCmgrHeader(response.Lines[0]);
         if (message != null)
         {
             message.Index = index;
-            message.Text = response.Lines.Count > 1 ? response.Lines[1] : string.Empty;
+            message.Text = string.Join("\r\n", response.Lines.GetRange(1, response.Lines.Count - 1));
         }
 
         return message;
@@ -150,9 +151,9 @@ public class SmsReceiver
         if (index >= 0)
         {
             _logger.Info("New SMS received, index={index}", index);
-            // Raised synchronously on the thread running the current command, while the channel's
-            // command lock is held.
-            SmsReceived?.Invoke(index);
+            // Raised on a pool thread, outside the channel's command lock, so a handler may run
+            // commands of its own, which wait for the current one, or wait for a thread that does.
+            Task.Run(() => SmsReceived?.Invoke(index));
         }
     }
 }

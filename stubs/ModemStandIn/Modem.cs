@@ -32,6 +32,7 @@ public sealed class Modem : IDisposable
     private bool _numericErrors;
     private bool _unlocked;
     private bool _notices;
+    private bool _direct;
     private string? _recipient;
     private int _nextReference = 1;
 
@@ -78,13 +79,18 @@ public sealed class Modem : IDisposable
 
     /// <summary>
     /// Stores an incoming SMS as REC UNREAD in the first free index and sends +CMTI while notices
-    /// are on.
+    /// are on; after AT+CNMI=2,2 it sends the SMS itself as +CMT and its text instead.
     /// </summary>
-    /// <returns>The storage index, or -1 when the storage is full.</returns>
+    /// <returns>The storage index, or -1 when the storage is full or the SMS was not stored.</returns>
     public int Receive(string number, string text)
     {
         lock (_gate)
         {
+            if (_direct)
+            {
+                Write($"\r\n+CMT: \"{number}\",,\"{Timestamp(DateTimeOffset.Now)}\"\r\n{text}\r\n");
+                return -1;
+            }
             var index = Enumerable.Range(1, Capacity).FirstOrDefault(i => !_stored.ContainsKey(i), -1);
             if (index < 0)
                 return -1;
@@ -176,7 +182,9 @@ public sealed class Modem : IDisposable
             case "AT+CPIN?":
                 return Reply("+CPIN: " + (PukRequired ? "SIM PUK" : Pin == null || _unlocked ? "READY" : "SIM PIN"));
             case "AT+CNMI=2,1,0,0,0":
+            case "AT+CNMI=2,2,0,0,0":
                 _notices = true;
+                _direct = command[10] == '2';
                 return Ok;
             case "AT+CREG?":
                 return Reply($"+CREG: 0,{Registration}");

@@ -19,5 +19,5 @@ while ((line = Console.ReadLine()) != null)
         continue;
     }
     var index = modem.Receive(line[..space], line[(space + 1)..]);
-    Console.WriteLine(index < 0 ? "Storage full" : $"Stored at index {index}");
+    Console.WriteLine(index < 0 ? "Not stored" : $"Stored at index {index}");
 }

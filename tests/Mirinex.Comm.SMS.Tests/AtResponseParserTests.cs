@@ -43,7 +43,7 @@ public class AtResponseParserTests
     }
 
     [Fact]
-    public void ParseMessageList_PairsEachHeaderWithTheLineAfterIt()
+    public void ParseMessageList_PairsEachHeaderWithTheLinesAfterIt()
     {
         var messages = AtResponseParser.ParseMessageList(new List<string>
         {
@@ -57,7 +57,7 @@ public class AtResponseParserTests
         });
 
         Assert.Equal(new int?[] { 1, 2, 4, 5 }, messages.ConvertAll(m => m.Index));
-        Assert.Equal(new[] { "first", null, null, "last" }, messages.ConvertAll(m => m.Text));
+        Assert.Equal(new[] { "first\r\nsecond line of the first", null, null, "last" }, messages.ConvertAll(m => m.Text));
         Assert.Equal(SmsStatus.StoredSent, messages[1].Status);
     }
 

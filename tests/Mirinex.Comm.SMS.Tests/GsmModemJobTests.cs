@@ -161,22 +161,27 @@ public class GsmModemJobTests
     }
 
     [Fact]
-    public void SmsReceived_IsRaisedOnModemAndInboxFromCmti()
+    public async Task SmsReceived_IsRaisedOnModemAndInboxFromCmti()
     {
         using var standIn = new Modem();
         using var modem = Connected(standIn);
-        var fromModem = new List<int>();
-        var fromInbox = new List<int>();
+        var fromInbox = new TaskCompletionSource<int>();
+        var readByHandler = new TaskCompletionSource<string?>();
         var codes = new List<string>();
-        modem.SmsReceived += fromModem.Add;
-        modem.Inbox.SmsReceived += fromInbox.Add;
+        modem.Inbox.SmsReceived += fromInbox.SetResult;
+        // A handler that hands the read to another thread and waits for it, as a UI handler does.
+        modem.SmsReceived += index =>
+        {
+            var reading = Task.Run(() => modem.Inbox.ReadMessage(index));
+            readByHandler.SetResult(reading.Wait(3000) ? reading.Result?.Text : "not read in time");
+        };
         modem.Channel.UnsolicitedReceived += codes.Add;
 
         var index = standIn.Receive("+420555", "ping");
         modem.ExecuteRaw("AT");
 
-        Assert.Equal([index], fromModem);
-        Assert.Equal([index], fromInbox);
+        Assert.Equal(index, await fromInbox.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+        Assert.Equal("ping", await readByHandler.Task.WaitAsync(TimeSpan.FromSeconds(10)));
         Assert.Equal([$"+CMTI: \"SM\",{index}"], codes);
     }
 
@@ -192,8 +197,12 @@ public class GsmModemJobTests
 
         standIn.Notify("+CREG: 2");
         modem.ExecuteRaw("AT+CSQ");
+        modem.ExecuteRaw("AT+CNMI=2,2,0,0,0");
+        standIn.Receive("+420555", "direct");
+        Assert.Equal(["+CSQ: 20,99"], modem.ExecuteRaw("AT+CSQ").Lines);
 
-        Assert.Equal(["+CREG: 2"], codes);
+        Assert.Equal("+CREG: 2", codes[0]);
+        Assert.Matches("^\\+CMT: \"\\+420555\",,\".+\"\r\ndirect$", Assert.Single(codes[1..]));
         Assert.Equal(0, received);
     }
 
@@ -204,14 +213,14 @@ public class GsmModemJobTests
         using var modem = Connected(standIn);
         standIn.Receive("+420111", "first");
         modem.Inbox.ReadMessage(1);
-        standIn.Receive("+420222", "second");
+        standIn.Receive("+420222", "second\r\nline");
 
         var unread = modem.Inbox.ListMessages(SmsStatus.ReceivedUnread);
         var all = modem.Inbox.ListMessages();
 
-        Assert.Equal("second", Assert.Single(unread).Text);
+        Assert.Equal("second\r\nline", Assert.Single(unread).Text);
         Assert.Equal(new int?[] { 1, 2 }, all.ConvertAll(m => m.Index));
-        Assert.Equal(new[] { "first", "second" }, all.ConvertAll(m => m.Text));
+        Assert.Equal(new[] { "first", "second\r\nline" }, all.ConvertAll(m => m.Text));
         Assert.All(all, m => Assert.Equal(SmsStatus.ReceivedRead, m.Status));
     }
 
@@ -220,7 +229,7 @@ public class GsmModemJobTests
     {
         using var standIn = new Modem();
         using var modem = Connected(standIn);
-        var index = standIn.Receive("+420111", "hello");
+        var index = standIn.Receive("+420111", "hello\r\nthere");
 
         var message = modem.Inbox.ReadMessage(index);
 
@@ -228,7 +237,7 @@ public class GsmModemJobTests
         Assert.Equal(index, message.Index);
         Assert.Equal(SmsStatus.ReceivedUnread, message.Status);
         Assert.Equal("+420111", message.PhoneNumber);
-        Assert.Equal("hello", message.Text);
+        Assert.Equal("hello\r\nthere", message.Text);
         Assert.NotNull(message.Timestamp);
         Assert.EndsWith("AT error: 321", Assert.Throws<GsmModemException>(() => modem.Inbox.ReadMessage(7)).Message);
     }
