@@ -244,6 +244,9 @@ public class AtChannel : IDisposable
         // An overall deadline on top of the per-line timeout, so a modem that keeps sending lines
         // without a final code still ends the read.
         var deadline = DateTime.UtcNow.AddMilliseconds(_port.ReadTimeout);
+        // A final OK or ERROR comes after an empty line, or after the CR of the echoed command, so
+        // an SMS text line reading OK right after its header stays data.
+        var previous = string.Empty;
 
         while (DateTime.UtcNow < deadline)
         {
@@ -259,19 +262,21 @@ public class AtChannel : IDisposable
                 break;
             }
 
+            var final = string.IsNullOrWhiteSpace(previous) || previous.EndsWith('\r');
+            previous = line;
             line = line.Trim();
             rawBuffer.AppendLine(line);
 
             if (string.IsNullOrEmpty(line))
                 continue;
 
-            if (line == "OK")
+            if (line == "OK" && final)
             {
                 response.IsSuccess = true;
                 break;
             }
 
-            if (line == "ERROR")
+            if (line == "ERROR" && final)
             {
                 response.IsSuccess = false;
                 break;

@@ -214,13 +214,14 @@ public class GsmModemJobTests
         standIn.Receive("+420111", "first");
         modem.Inbox.ReadMessage(1);
         standIn.Receive("+420222", "second\r\nline");
+        standIn.Receive("+420333", "OK");
 
         var unread = modem.Inbox.ListMessages(SmsStatus.ReceivedUnread);
         var all = modem.Inbox.ListMessages();
 
-        Assert.Equal("second\r\nline", Assert.Single(unread).Text);
-        Assert.Equal(new int?[] { 1, 2 }, all.ConvertAll(m => m.Index));
-        Assert.Equal(new[] { "first", "second\r\nline" }, all.ConvertAll(m => m.Text));
+        Assert.Equal(new[] { "second\r\nline", "OK" }, unread.ConvertAll(m => m.Text));
+        Assert.Equal(new int?[] { 1, 2, 3 }, all.ConvertAll(m => m.Index));
+        Assert.Equal(new[] { "first", "second\r\nline", "OK" }, all.ConvertAll(m => m.Text));
         Assert.All(all, m => Assert.Equal(SmsStatus.ReceivedRead, m.Status));
     }
 
